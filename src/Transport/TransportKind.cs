@@ -1,0 +1,10 @@
+namespace Seldenix.Transport;
+
+/// <summary>
+/// Output transport choice. Values here carry no DSP meaning.
+/// </summary>
+public enum TransportKind
+{
+    Ndi,
+    Omt,
+}
