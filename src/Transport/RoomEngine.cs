@@ -100,6 +100,9 @@ public sealed partial class RoomEngine : IDisposable
 
     public void Stop()
     {
+        // Only a loop that was running reports "Stopped", so the Stop inside Start does not reset
+        // the window's buttons after they went to running.
+        bool wasRunning = Running;
         try { _cts?.Cancel(); } catch { }
         // The wait is bounded, so a loop stuck in a native call may still be running after Stop
         // returns.
@@ -108,7 +111,7 @@ public sealed partial class RoomEngine : IDisposable
         _cts = null;
         _loop = null;
         Running = false;
-        Raise("Stopped", false);
+        if (wasRunning) Raise("Stopped", false);
     }
 
     private void Run(TransportKind inKind, string inName, TransportKind outKind, string outName, CancellationToken token)

@@ -735,12 +735,13 @@ public sealed class MainForm : Form
                 _peaks = (float[])e.Peaks.Clone();
                 _canvas.Peaks = _peaks;
             }
+            // The buttons switch back to idle only once, when the engine reports it is no longer
+            // running while the form still thinks it is. The message is written after, so an
+            // error stays on the status bar.
+            if (!e.Running && _running) SetStopped();
             var v = e.VideoW > 0 ? $"  {e.VideoW}×{e.VideoH}" : "";
             _status.Text = e.Message + v;
             _meters.Invalidate();
-            // The buttons switch back to idle only once, when the engine reports it is no longer
-            // running while the form still thinks it is.
-            if (!e.Running && _running) SetStopped();
         });
     }
 
@@ -785,6 +786,18 @@ public sealed class MainForm : Form
         _room.Decay = p.Decay;
         _room.AirAbsorb = p.AirAbsorb;
         _room.Grit = p.Grit;
+        _room.ArrayGain = p.ArrayGain;
+        _room.PredelayMs = p.PredelayMs;
+        _room.EarlyLevel = p.EarlyLevel;
+        _room.TailLevel = p.TailLevel;
+        _room.CenterLevel = p.CenterLevel;
+        _room.LfeLevel = p.LfeLevel;
+        _room.SurroundLevel = p.SurroundLevel;
+        _room.SurroundExtraMs = p.SurroundExtraMs;
+        _room.HighCutHz = p.HighCutHz;
+        _room.LowCutHz = p.LowCutHz;
+        _room.Diffusion = p.Diffusion;
+        _room.Flutter = p.Flutter;
         _room.Surface = p.Surface;
         _room.Bypass = p.Bypass;
         _room.Speakers = p.Speakers;

@@ -18,7 +18,7 @@ namespace Seldenix.Update
     /// </summary>
     public static class UpdateClient
     {
-        public const string FeedUrl = "https://updates.example/seldenix/version.json";
+        public static string FeedUrl => Environment.GetEnvironmentVariable("UPDATE_FEED_URL") ?? "https://updates.example/seldenix/version.json";
 
         public static readonly Version Current = ReadCurrent();
         private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(10) };
@@ -40,7 +40,7 @@ namespace Seldenix.Update
             using var resp = await Http.SendAsync(req, token).ConfigureAwait(false);
             resp.EnsureSuccessStatusCode();
 
-            await using var stream = await resp.Content.ReadAsStreamAsync(token).ConfigureAwait(false);
+            using var stream = await resp.Content.ReadAsStreamAsync(token).ConfigureAwait(false);
             var man = await JsonSerializer.DeserializeAsync<UpdateManifest>(
                 stream, new JsonSerializerOptions { PropertyNameCaseInsensitive = true }, token).ConfigureAwait(false);
 
@@ -70,8 +70,8 @@ namespace Seldenix.Update
             using (var resp = await Http.GetAsync(man.Url, HttpCompletionOption.ResponseHeadersRead, token).ConfigureAwait(false))
             {
                 resp.EnsureSuccessStatusCode();
-                await using var input = await resp.Content.ReadAsStreamAsync(token).ConfigureAwait(false);
-                await using var output = File.Create(setupPath);
+                using var input = await resp.Content.ReadAsStreamAsync(token).ConfigureAwait(false);
+                using var output = File.Create(setupPath);
                 await input.CopyToAsync(output, token).ConfigureAwait(false);
             }
 
