@@ -335,7 +335,6 @@ public sealed class MainForm : Form
             s.Setup(title, min, max, val, unit, fmt);
             s.Margin = new Padding(0, 0, 0, 4);
             s.Width = 400;
-            s.Anchor = AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Top;
             s.ValueChanged += (_, _) =>
             {
                 // _uiLock is set while the form writes slider values itself, for example in

@@ -60,12 +60,19 @@ namespace libomtnet
                     continue;
                 try
                 {
-                    if (IsRunning(pid)) found.Add((File.ReadAllText(file), port));
+                    if (IsRunning(pid)) found.Add((ReadName(file), port));
                     else File.Delete(file);
                 }
                 catch (IOException) { }
             }
             return found;
+        }
+
+        /// <summary>Shares the file fully, so a sender writing or removing its entry is not refused.</summary>
+        private static string ReadName(string file)
+        {
+            using var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
+            return reader.ReadToEnd();
         }
 
         private static bool IsRunning(int pid)

@@ -5,6 +5,7 @@ using Xunit;
 namespace Seldenix.Tests;
 
 /// <summary>The engine between real senders and receivers of the transports, each in its kind.</summary>
+[Collection("Senders")] // one at a time: a lone NDI sender of another test would be taken as the source
 public class RoomEngineTests
 {
     static string Unique(string name) => name + " " + Guid.NewGuid().ToString("N").Substring(0, 8);
@@ -79,13 +80,13 @@ public class RoomEngineTests
     }
 
     [Fact]
-    public void AnNdiSourceThatIsNotFoundStopsWithAnError()
+    public async Task AnNdiSourceThatIsNotFoundStopsWithAnError()
     {
         using var engine = new RoomEngine();
         var done = new TaskCompletionSource<RoomStatusEventArgs>();
         engine.Status += (_, e) => { if (!e.Running) done.TrySetResult(e); };
         engine.Start(TransportKind.Ndi, Unique("Missing"), TransportKind.Omt, Unique("Out"));
-        Assert.True(done.Task.Wait(10000));
-        Assert.StartsWith("Error: NDI source not found: Missing", done.Task.Result.Message);
+        Assert.Same(done.Task, await Task.WhenAny(done.Task, Task.Delay(10000)));
+        Assert.StartsWith("Error: NDI source not found: Missing", (await done.Task).Message);
     }
 }
