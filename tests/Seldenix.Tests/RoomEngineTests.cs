@@ -40,7 +40,13 @@ public class RoomEngineTests
     [InlineData(TransportKind.Ndi, TransportKind.Omt)]
     [InlineData(TransportKind.Omt, TransportKind.Ndi)]
     public void MixesTheSourceToSixFeedsAndPassesItsVideoOn(TransportKind inKind, TransportKind outKind) =>
-        Run(inKind, outKind, (_, rx) => PassesSixChannelsAndTheVideo(rx));
+        Run(inKind, outKind, (engine, rx) =>
+        {
+            PassesSixChannelsAndTheVideo(rx);
+            var peaks = new float[6];
+            Assert.True(engine.TryCopyPeaks(peaks));
+            Assert.All(peaks, v => Assert.True(v > 1e-3f));
+        });
 
     [Fact]
     public void BypassCarriesTheStereoOnTheArraysAndSilencesTheRest()

@@ -50,6 +50,16 @@ public class RoomLayoutTests
     }
 
     [Fact]
+    public void IndexOfMatchesIdsIgnoringCaseAndTheIndexerClamps()
+    {
+        var l = new RoomLayout();
+        Assert.Equal(5, l.IndexOf("br"));
+        Assert.Equal(0, l.IndexOf("nope"));
+        Assert.Same(l.Speakers[0], l[-1]);
+        Assert.Same(l.Speakers[5], l[99]);
+    }
+
+    [Fact]
     public void MalformedJsonThrows()
     {
         Assert.ThrowsAny<JsonException>(() => RoomLayout.FromJson("{\"LengthM\": "));

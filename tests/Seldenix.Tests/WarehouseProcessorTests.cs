@@ -59,6 +59,23 @@ public class WarehouseProcessorTests
     }
 
     [Fact]
+    public void ApplyPresetLoadsTheRoomAndResetClearsWhatStillRings()
+    {
+        var p = new WarehouseProcessor(Rate);
+        p.ApplyPreset(WarehouseProcessor.PresetKind.Hangar, 2, 0.5f);
+        Assert.Equal((110f, 2, 0.5f), (p.Layout.LengthM, p.GritLevel, p.Wet));
+
+        const int frames = 4800;
+        var output = new float[frames * 6];
+        var input = new float[frames * 2];
+        input[0] = input[1] = 0.5f;
+        p.ProcessInterleavedStereo(input, output, frames);
+        p.Reset();
+        p.ProcessInterleavedStereo(new float[frames * 2], output, frames);
+        Assert.All(output, v => Assert.Equal(0f, v));
+    }
+
+    [Fact]
     public void AMutedSpeakerIsSilent()
     {
         var layout = RoomLayout.Preset("hangar");
