@@ -5,7 +5,7 @@ using System.Text;
 
 namespace System.Windows.Forms
 {
-    internal enum HighDpiMode { DpiUnaware, SystemAware, PerMonitor, PerMonitorV2, DpiUnawareGdiScaled }
+    internal enum HighDpiMode { PerMonitorV2 }
 
     internal static class ApplicationCompat
     {
