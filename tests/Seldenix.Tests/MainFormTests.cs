@@ -9,7 +9,7 @@ using Xunit;
 namespace Seldenix.Tests;
 
 /// <summary>The window's jobs, through MainForm as Program creates it (needs a display: xvfb-run).</summary>
-[Collection("Senders")] // one at a time: a lone NDI sender of another test would be taken as the source
+[Collection("Senders")] // one at a time: a lone NDI sender of one test would be taken as another's source, and UPDATE_FEED_URL would reach a window's startup check
 public sealed class MainFormTests : IDisposable
 {
     readonly MainForm _form = new();

@@ -5,7 +5,7 @@ using Xunit;
 namespace Seldenix.Tests;
 
 /// <summary>The engine between real senders and receivers of the transports, each in its kind.</summary>
-[Collection("Senders")] // one at a time: a lone NDI sender of another test would be taken as the source
+[Collection("Senders")] // one at a time: a lone NDI sender of one test would be taken as another's source, and UPDATE_FEED_URL would reach a window's startup check
 public class RoomEngineTests
 {
     static string Unique(string name) => name + " " + Guid.NewGuid().ToString("N").Substring(0, 8);
@@ -71,6 +71,7 @@ public class RoomEngineTests
             int crossings = Enumerable.Range(1, planes![2].Length - 1).Count(i => planes[2][i - 1] < 0 != planes[2][i] < 0);
             Assert.InRange(crossings, 2 * 880 * 1024 / 44100 - 2, 2 * 880 * 1024 / 44100 + 2);
             Assert.True(Peak(planes[3]) < 1e-6f);
+            Assert.NotNull(rx.Audio(p => Peak(p[2]) < 1e-6f, 2000));
         }, layout);
     }
 

@@ -6,6 +6,7 @@ using Xunit;
 
 namespace Seldenix.Tests;
 
+[Collection("Senders")] // one at a time: a lone NDI sender of one test would be taken as another's source, and UPDATE_FEED_URL would reach a window's startup check
 public class UpdateClientTests
 {
     static readonly string SetupPath = Path.Combine(
