@@ -532,9 +532,11 @@ public sealed class MainForm : Form
         n.Value = Math.Clamp(v, n.Minimum, n.Maximum);
     }
 
-    void LoadPreset(string name)
+    void LoadPreset(string name) => LoadRoom(RoomLayout.Preset(name));
+
+    // Copies a preset or an opened room into _room, the instance the canvas and the sliders use.
+    void LoadRoom(RoomLayout p)
     {
-        var p = RoomLayout.Preset(name);
         _room.Name = p.Name;
         _room.LengthM = p.LengthM;
         _room.WidthM = p.WidthM;
@@ -774,34 +776,9 @@ public sealed class MainForm : Form
         using var dlg = new OpenFileDialog { Filter = "Warehouse room (*.json)|*.json" };
         if (dlg.ShowDialog(this) != DialogResult.OK) return;
         var p = RoomLayout.FromJson(File.ReadAllText(dlg.FileName));
-        _room.Name = p.Name;
-        _room.LengthM = p.LengthM;
-        _room.WidthM = p.WidthM;
-        _room.HeightM = p.HeightM;
-        _room.ListenerX = p.ListenerX;
-        _room.ListenerY = p.ListenerY;
-        _room.ListenerZ = p.ListenerZ;
-        _room.MasterWet = p.MasterWet;
-        _room.Decay = p.Decay;
-        _room.AirAbsorb = p.AirAbsorb;
-        _room.Grit = p.Grit;
-        _room.ArrayGain = p.ArrayGain;
-        _room.PredelayMs = p.PredelayMs;
-        _room.EarlyLevel = p.EarlyLevel;
-        _room.TailLevel = p.TailLevel;
-        _room.CenterLevel = p.CenterLevel;
-        _room.LfeLevel = p.LfeLevel;
-        _room.SurroundLevel = p.SurroundLevel;
-        _room.SurroundExtraMs = p.SurroundExtraMs;
-        _room.HighCutHz = p.HighCutHz;
-        _room.LowCutHz = p.LowCutHz;
-        _room.Diffusion = p.Diffusion;
-        _room.Flutter = p.Flutter;
-        _room.Surface = p.Surface;
+        // A preset leaves Bypass as it is; a room file brings its own.
         _room.Bypass = p.Bypass;
-        _room.Speakers = p.Speakers;
-        SyncRoomControls();
-        PushDsp();
+        LoadRoom(p);
     }
 
     void SaveRoom()
