@@ -198,11 +198,11 @@ internal static class NdiNative
     {
         public int sample_rate, no_channels, no_samples;
         public long timecode;
+        public uint FourCC;
         public IntPtr p_data;
         public int channel_stride_in_bytes;
         public IntPtr p_metadata;
         public long timestamp;
-        public uint FourCC;
     }
 
     public static IntPtr AllocUtf8(string s)

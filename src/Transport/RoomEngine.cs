@@ -191,7 +191,14 @@ public sealed partial class RoomEngine : IDisposable
         }
         else
         {
-            omtSend = new OMTSend(outName, OMTQuality.Medium);
+            try { omtSend = new OMTSend(outName, OMTQuality.Medium); }
+            catch
+            {
+                NdiNative.recv_destroy(recv);
+                Marshal.FreeHGlobal(srcPtr);
+                Marshal.FreeHGlobal(recvName);
+                throw;
+            }
         }
 
         Raise("Connecting to " + resolved + " → " + outName, true);
@@ -393,7 +400,7 @@ public sealed partial class RoomEngine : IDisposable
             omtStrPtr = NdiNative.AllocUtf8(outName);
             var scfg = new NdiNative.send_create_t { p_ndi_name = omtStrPtr, clock_video = false, clock_audio = false };
             send = NdiNative.send_create(in scfg);
-            if (send == IntPtr.Zero) throw new InvalidOperationException("NDI sender failed.");
+            if (send == IntPtr.Zero) { Marshal.FreeHGlobal(omtStrPtr); throw new InvalidOperationException("NDI sender failed."); }
         }
         else
         {
@@ -422,6 +429,8 @@ public sealed partial class RoomEngine : IDisposable
                     ProcessAndSendAudio(af.Data, af.Channels, af.SamplesPerChannel, stride,
                         af.SampleRate, af.Timestamp, af.Timestamp, send, omtSend, peaks);
                 }
+                // Pool threads go back at normal priority.
+                Thread.CurrentThread.Priority = ThreadPriority.Normal;
             }, token);
 
             var vf = new OMTMediaFrame();
@@ -440,6 +449,7 @@ public sealed partial class RoomEngine : IDisposable
         }
         finally
         {
+            Thread.CurrentThread.Priority = ThreadPriority.Normal;
             if (send != IntPtr.Zero) NdiNative.send_destroy(send);
             if (omtStrPtr != IntPtr.Zero) Marshal.FreeHGlobal(omtStrPtr);
             omtSend?.Dispose();

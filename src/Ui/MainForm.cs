@@ -158,6 +158,8 @@ public sealed class MainForm : Form
         var split = new SplitContainer
         {
             Dock = DockStyle.Fill,
+            // Wide enough for both minimum sizes, which are checked against the width when set.
+            Width = 1000,
             SplitterWidth = 8,
             Panel1MinSize = 360,
             Panel2MinSize = 400,
@@ -655,7 +657,7 @@ public sealed class MainForm : Form
 
     void SampleResources()
     {
-        var proc = Process.GetCurrentProcess();
+        using var proc = Process.GetCurrentProcess();
         proc.Refresh();
         var now = DateTime.UtcNow;
         double elapsed = (now - _lastRes).TotalMilliseconds;
@@ -775,7 +777,13 @@ public sealed class MainForm : Form
     {
         using var dlg = new OpenFileDialog { Filter = "Warehouse room (*.json)|*.json" };
         if (dlg.ShowDialog(this) != DialogResult.OK) return;
-        var p = RoomLayout.FromJson(File.ReadAllText(dlg.FileName));
+        RoomLayout p;
+        try { p = RoomLayout.FromJson(File.ReadAllText(dlg.FileName)); }
+        catch (Exception ex)
+        {
+            MessageBox.Show(this, "Could not open the room:\n" + ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            return;
+        }
         // A preset leaves Bypass as it is; a room file brings its own.
         _room.Bypass = p.Bypass;
         LoadRoom(p);
