@@ -172,20 +172,20 @@ public sealed partial class RoomEngine : IDisposable
 
         IntPtr send = IntPtr.Zero;
         OMTSend? omtSend = null;
-        IntPtr omtStrPtr = IntPtr.Zero;
+        IntPtr sendNamePtr = IntPtr.Zero;
         if (outKind == TransportKind.Ndi)
         {
-            omtStrPtr = NdiNative.AllocUtf8(outName);
+            sendNamePtr = NdiNative.AllocUtf8(outName);
             // Clocking is off on both streams so sending follows the pace of the incoming frames
             // instead of blocking to a clock.
-            var scfg = new NdiNative.send_create_t { p_ndi_name = omtStrPtr, clock_video = false, clock_audio = false };
+            var scfg = new NdiNative.send_create_t { p_ndi_name = sendNamePtr, clock_video = false, clock_audio = false };
             send = NdiNative.send_create(in scfg);
             if (send == IntPtr.Zero)
             {
                 NdiNative.recv_destroy(recv);
                 Marshal.FreeHGlobal(srcPtr);
                 Marshal.FreeHGlobal(recvName);
-                Marshal.FreeHGlobal(omtStrPtr);
+                Marshal.FreeHGlobal(sendNamePtr);
                 throw new InvalidOperationException("NDI sender failed. Another app may already be using the name \"" + outName + "\".");
             }
         }
@@ -218,7 +218,7 @@ public sealed partial class RoomEngine : IDisposable
             // Sender and receiver are destroyed before freeing the name strings they were created
             // from.
             if (send != IntPtr.Zero) NdiNative.send_destroy(send);
-            if (omtStrPtr != IntPtr.Zero) Marshal.FreeHGlobal(omtStrPtr);
+            if (sendNamePtr != IntPtr.Zero) Marshal.FreeHGlobal(sendNamePtr);
             omtSend?.Dispose();
             NdiNative.recv_destroy(recv);
             Marshal.FreeHGlobal(srcPtr);
@@ -392,15 +392,15 @@ public sealed partial class RoomEngine : IDisposable
             OMTReceiveFlags.None);
 
         IntPtr send = IntPtr.Zero;
-        IntPtr omtStrPtr = IntPtr.Zero;
+        IntPtr sendNamePtr = IntPtr.Zero;
         OMTSend? omtSend = null;
         if (outKind == TransportKind.Ndi)
         {
             if (!NdiNative.initialize()) throw new InvalidOperationException("NDI runtime not found.");
-            omtStrPtr = NdiNative.AllocUtf8(outName);
-            var scfg = new NdiNative.send_create_t { p_ndi_name = omtStrPtr, clock_video = false, clock_audio = false };
+            sendNamePtr = NdiNative.AllocUtf8(outName);
+            var scfg = new NdiNative.send_create_t { p_ndi_name = sendNamePtr, clock_video = false, clock_audio = false };
             send = NdiNative.send_create(in scfg);
-            if (send == IntPtr.Zero) { Marshal.FreeHGlobal(omtStrPtr); throw new InvalidOperationException("NDI sender failed."); }
+            if (send == IntPtr.Zero) { Marshal.FreeHGlobal(sendNamePtr); throw new InvalidOperationException("NDI sender failed."); }
         }
         else
         {
@@ -451,7 +451,7 @@ public sealed partial class RoomEngine : IDisposable
         {
             Thread.CurrentThread.Priority = ThreadPriority.Normal;
             if (send != IntPtr.Zero) NdiNative.send_destroy(send);
-            if (omtStrPtr != IntPtr.Zero) Marshal.FreeHGlobal(omtStrPtr);
+            if (sendNamePtr != IntPtr.Zero) Marshal.FreeHGlobal(sendNamePtr);
             omtSend?.Dispose();
         }
     }
@@ -577,7 +577,7 @@ public sealed partial class RoomEngine : IDisposable
                 }
                 if (omtSend != null)
                 {
-                    var out_ = new OMTMediaFrame
+                    var omtFrame = new OMTMediaFrame
                     {
                         Type = OMTFrameType.Audio,
                         Codec = 0x31415046, // FPA1
@@ -588,7 +588,7 @@ public sealed partial class RoomEngine : IDisposable
                         DataLength = 6 * frames * sizeof(float),
                         Timestamp = timestamp > 0 ? timestamp : -1
                     };
-                    omtSend.Send(out_);
+                    omtSend.Send(omtFrame);
                 }
             }
             finally { pin.Free(); }
