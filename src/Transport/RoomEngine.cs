@@ -28,7 +28,7 @@ public sealed partial class RoomEngine : IDisposable
     /// Snapshot of the last six output peaks; read through TryCopyPeaks under _peakLock so the UI
     /// never sees a half-written set.
     /// </summary>
-    private readonly float[] _peakCopy = new float[6];
+    private readonly float[] _peakCopy = new float[WarehouseProcessor.OutChannels];
     private readonly object _peakLock = new();
     /// <summary>
     /// Serializes ProcessAndSendAudio so the shared _inBuf/_stereoBuf/_outBuf scratch buffers are
@@ -58,7 +58,7 @@ public sealed partial class RoomEngine : IDisposable
     {
         lock (_lock)
         {
-            _pingCh = Math.Clamp(channel, 0, 5);
+            _pingCh = Math.Clamp(channel, 0, WarehouseProcessor.OutChannels - 1);
             // One third of a second of tone, counted in frames: 16000 frames at 48000 Hz.
             _pingLeft = _dsp.SampleRate / 3;
         }
@@ -67,8 +67,8 @@ public sealed partial class RoomEngine : IDisposable
     public bool TryCopyPeaks(float[] dest)
     {
         // Peaks are only copied when all six speaker slots fit.
-        if (dest.Length < 6) return false;
-        lock (_peakLock) Array.Copy(_peakCopy, dest, 6);
+        if (dest.Length < WarehouseProcessor.OutChannels) return false;
+        lock (_peakLock) Array.Copy(_peakCopy, dest, WarehouseProcessor.OutChannels);
         return true;
     }
 
@@ -203,7 +203,7 @@ public sealed partial class RoomEngine : IDisposable
 
         Raise("Connecting to " + resolved + " → " + outName, true);
 
-        var peaks = new float[6];
+        var peaks = new float[WarehouseProcessor.OutChannels];
         int videoN = 0, audioN = 0;
         var lastStatus = DateTime.UtcNow;
 
@@ -408,7 +408,7 @@ public sealed partial class RoomEngine : IDisposable
         }
 
         Raise("Receiving OMT " + sourceName, true);
-        var peaks = new float[6];
+        var peaks = new float[WarehouseProcessor.OutChannels];
 
         try
         {
@@ -467,7 +467,7 @@ public sealed partial class RoomEngine : IDisposable
             int nch = Math.Max(1, inCh);
             Ensure(ref _inBuf, nch * frames);
             Ensure(ref _stereoBuf, frames * 2);
-            Ensure(ref _outBuf, 6 * frames);
+            Ensure(ref _outBuf, WarehouseProcessor.OutChannels * frames);
 
             for (int c = 0; c < nch; c++)
             {
@@ -506,7 +506,7 @@ public sealed partial class RoomEngine : IDisposable
             }
 
             var st = _stereoBuf.AsSpan(0, frames * 2);
-            var mc = _outBuf.AsSpan(0, 6 * frames);
+            var mc = _outBuf.AsSpan(0, WarehouseProcessor.OutChannels * frames);
             var outb = _outBuf;
 
             if (bypass)
@@ -540,7 +540,7 @@ public sealed partial class RoomEngine : IDisposable
                 }
             }
 
-            for (int c = 0; c < 6; c++)
+            for (int c = 0; c < WarehouseProcessor.OutChannels; c++)
             {
                 float pk = 0f;
                 int off = c * frames;
@@ -554,7 +554,7 @@ public sealed partial class RoomEngine : IDisposable
                 }
                 peaks[c] = pk;
             }
-            lock (_peakLock) Array.Copy(peaks, _peakCopy, 6);
+            lock (_peakLock) Array.Copy(peaks, _peakCopy, WarehouseProcessor.OutChannels);
 
             // The output buffer is pinned so both native senders get a stable address for the
             // duration of the send calls.
@@ -566,7 +566,7 @@ public sealed partial class RoomEngine : IDisposable
                     var af = new NdiNative.audio_frame_v2_t
                     {
                         sample_rate = rateOut,
-                        no_channels = 6,
+                        no_channels = WarehouseProcessor.OutChannels,
                         no_samples = frames,
                         timecode = timecode,
                         p_data = pin.AddrOfPinnedObject(),
@@ -582,10 +582,10 @@ public sealed partial class RoomEngine : IDisposable
                         Type = OMTFrameType.Audio,
                         Codec = 0x31415046, // FPA1
                         SampleRate = rateOut,
-                        Channels = 6,
+                        Channels = WarehouseProcessor.OutChannels,
                         SamplesPerChannel = frames,
                         Data = pin.AddrOfPinnedObject(),
-                        DataLength = 6 * frames * sizeof(float),
+                        DataLength = WarehouseProcessor.OutChannels * frames * sizeof(float),
                         Timestamp = timestamp > 0 ? timestamp : -1
                     };
                     omtSend.Send(omtFrame);
@@ -658,7 +658,7 @@ public sealed partial class RoomEngine : IDisposable
             InChannels = ch,
             VideoW = _lastW,
             VideoH = _lastH,
-            Peaks = peaks ?? new float[6]
+            Peaks = peaks ?? new float[WarehouseProcessor.OutChannels]
         });
     }
 

@@ -1,4 +1,5 @@
 using System;
+using Seldenix.Dsp;
 
 namespace Seldenix.Transport;
 
@@ -13,5 +14,5 @@ public sealed class RoomStatusEventArgs : EventArgs
     /// <summary>
     /// Defaults to six zero levels, the same length RoomCanvas.Peaks starts with.
     /// </summary>
-    public float[] Peaks { get; init; } = new float[6];
+    public float[] Peaks { get; init; } = new float[WarehouseProcessor.OutChannels];
 }

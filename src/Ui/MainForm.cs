@@ -62,7 +62,7 @@ public sealed class MainForm : Form
     /// Six channels in the fixed ARC order: FL, FR, Center, LFE, Surround L, Surround R. Meters and
     /// peak copies assume this length.
     /// </summary>
-    float[] _peaks = new float[6];
+    float[] _peaks = new float[RoomLayout.ChannelCount];
     bool _running;
     bool _uiLock;
     TimeSpan _lastCpu;
@@ -731,7 +731,7 @@ public sealed class MainForm : Form
         {
             // Only six-value peak arrays are accepted, because PaintMeters indexes _peaks[0..5]
             // directly.
-            if (e.Peaks.Length == 6)
+            if (e.Peaks.Length == RoomLayout.ChannelCount)
             {
                 // The form keeps its own copy, so later changes to e.Peaks do not alter what the
                 // meters draw.
@@ -755,12 +755,12 @@ public sealed class MainForm : Form
         var ids = RoomLayout.Ids;
         // Six bars share the width minus 20 px. For example, a 620 px wide strip gives 100 px per
         // bar, of which 90 px is drawn.
-        int barW = (_meters.Width - 20) / 6;
+        int barW = (_meters.Width - 20) / RoomLayout.ChannelCount;
         using var bg = new SolidBrush(Color.FromArgb(40, 40, 44));
         using var fg = new SolidBrush(Color.FromArgb(220, 170, 60));
         using var label = new SolidBrush(Color.Silver);
         using var small = new Font("Segoe UI", 8f);
-        for (int i = 0; i < 6; i++)
+        for (int i = 0; i < RoomLayout.ChannelCount; i++)
         {
             int x = 8 + i * barW;
             var rect = new Rectangle(x, 6, barW - 10, _meters.Height - 24);

@@ -13,7 +13,7 @@ public sealed class RoomCanvas : Control
     private int _drag = -2;          // -2 = none, -1 = listener, >=0 = speaker index.
     private Point _last;
     public RoomLayout Room { get; set; } = new();
-    public float[] Peaks { get; set; } = new float[6];
+    public float[] Peaks { get; set; } = new float[RoomLayout.ChannelCount];
     public int Selected { get; set; }
     public event EventHandler? LayoutChanged;
     public event EventHandler<int>? SelectionChanged;
