@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Windows.Forms;
 using Seldenix.Dsp;
 using Seldenix.Transport;
+using Seldenix.Update;
 
 namespace Seldenix.Ui;
 
@@ -99,7 +100,7 @@ public sealed class MainForm : Form
         helpMenu.DropDownItems.Add("How this feeds OBS / VRChat ARC", null, (_, _) => ShowHelp());
         helpMenu.DropDownItems.Add("Check for updates", null, async (_, _) => await CheckUpdatesAsync(interactive: true));
         helpMenu.DropDownItems.Add("About", null, (_, _) => MessageBox.Show(this,
-            "Warehouse 5.1  v" + Seldenix.Update.UpdateClient.Current +
+            "Warehouse 5.1  v" + UpdateClient.Current +
             "\nUpdates: https://updates.example/seldenix/version.json",
             "About Warehouse 5.1",
             MessageBoxButtons.OK,
@@ -259,7 +260,6 @@ public sealed class MainForm : Form
         LabelAt(host, "Publish as", 490, 6);
         Combo(_outKind, host, 490, 26, 90, "OMT", "NDI");
         _outName.SetBounds(586, 26, 200, 24);
-        _outName.Text = "Warehouse 5.1";
         host.Controls.Add(_outName);
 
         _bypass.Text = "Bypass room (arrays only)";
@@ -805,20 +805,20 @@ public sealed class MainForm : Form
     {
         try
         {
-            var manifest = await Seldenix.Update.UpdateClient.CheckAsync();
+            var manifest = await UpdateClient.CheckAsync();
             // A null manifest is treated as meaning no newer release, so only an interactive check
             // reports it.
             if (manifest is null)
             {
                 if (interactive)
-                    MessageBox.Show(this, "You are on " + Seldenix.Update.UpdateClient.Current +
+                    MessageBox.Show(this, "You are on " + UpdateClient.Current +
                                           " — that's current.", Text,
                         MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
 
             var go = MessageBox.Show(this,
-                $"Warehouse 5.1 {manifest.Version} is available (you have {Seldenix.Update.UpdateClient.Current}).\n\n" +
+                $"Warehouse 5.1 {manifest.Version} is available (you have {UpdateClient.Current}).\n\n" +
                 $"{manifest.Notes}\n\nDownload and install now?",
                 "Update available",
                 MessageBoxButtons.YesNo,
@@ -826,7 +826,7 @@ public sealed class MainForm : Form
             if (go != DialogResult.Yes) return;
 
             var progress = new Progress<string>(s => _status.Text = s);
-            await Seldenix.Update.UpdateClient.ApplyAsync(manifest, progress);
+            await UpdateClient.ApplyAsync(manifest, progress);
             // The app exits right after the update is applied. Any exception from the apply step
             // lands in the catch below instead.
             Application.Exit();
