@@ -11,7 +11,6 @@ namespace Seldenix.Ui;
 public sealed class RoomCanvas : Control
 {
     private int _drag = -2;          // -2 = none, -1 = listener, >=0 = speaker index.
-    private Point _last;
     public RoomLayout Room { get; set; } = new();
     public float[] Peaks { get; set; } = new float[RoomLayout.ChannelCount];
     public int Selected { get; set; }
@@ -157,7 +156,6 @@ public sealed class RoomCanvas : Control
     {
         base.OnMouseDown(e); Focus();
         _drag = Hit(e.Location);
-        _last = e.Location;
         // Only pressing a speaker changes Selected. Pressing the listener or empty floor keeps the
         // previous selection.
         if (_drag >= 0) { Selected = _drag; SelectionChanged?.Invoke(this, Selected); }
@@ -176,7 +174,6 @@ public sealed class RoomCanvas : Control
         Room.ClampAll();
         LayoutChanged?.Invoke(this, EventArgs.Empty);
         Invalidate();
-        _last = e.Location;
     }
     /// <summary>
     /// Releasing any button ends the drag.
