@@ -15,7 +15,6 @@ public sealed class WarehouseProcessor
     private const float Speed = 343f;
 
     private readonly int _sampleRate;
-    private PresetKind _preset = PresetKind.Warehouse;
     private float _crushMix;
     private int _predelay;
     private int _surrExtra;
@@ -53,11 +52,7 @@ public sealed class WarehouseProcessor
 
     public int SampleRate => _sampleRate;
     public RoomLayout Layout => _layout;
-    public PresetKind Preset
-    {
-        get => _preset;
-        private set => _preset = value;
-    }
+    public PresetKind Preset { get; private set; } = PresetKind.Warehouse;
     public int GritLevel => _gritLevel;
     public float Wet => _masterWet;
 
