@@ -182,9 +182,7 @@ public sealed partial class RoomEngine : IDisposable
             send = NdiNative.send_create(in scfg);
             if (send == IntPtr.Zero)
             {
-                NdiNative.recv_destroy(recv);
-                Marshal.FreeHGlobal(srcPtr);
-                Marshal.FreeHGlobal(recvName);
+                ReleaseReceiver();
                 Marshal.FreeHGlobal(sendNamePtr);
                 throw new InvalidOperationException("NDI sender failed. Another app may already be using the name \"" + outName + "\".");
             }
@@ -194,9 +192,7 @@ public sealed partial class RoomEngine : IDisposable
             try { omtSend = new OMTSend(outName, OMTQuality.Medium); }
             catch
             {
-                NdiNative.recv_destroy(recv);
-                Marshal.FreeHGlobal(srcPtr);
-                Marshal.FreeHGlobal(recvName);
+                ReleaseReceiver();
                 throw;
             }
         }
@@ -220,6 +216,12 @@ public sealed partial class RoomEngine : IDisposable
             if (send != IntPtr.Zero) NdiNative.send_destroy(send);
             if (sendNamePtr != IntPtr.Zero) Marshal.FreeHGlobal(sendNamePtr);
             omtSend?.Dispose();
+            ReleaseReceiver();
+        }
+
+        // The receiver goes before the name strings it was created from.
+        void ReleaseReceiver()
+        {
             NdiNative.recv_destroy(recv);
             Marshal.FreeHGlobal(srcPtr);
             Marshal.FreeHGlobal(recvName);
